@@ -1,0 +1,29 @@
+using UnityEngine;
+using UnityEngine.Playables;
+using UnityEngine.Timeline;
+
+[TrackColor(0.1f, 0.0f, 1f)]
+[TrackClipType(typeof(AnimationTriggerClip))]
+[TrackBindingType(typeof(Animator))]
+public class AnimationTriggerTrack : TrackAsset
+{
+    public override Playable CreateTrackMixer(PlayableGraph graph, GameObject go, int inputCount)
+    {
+
+        // Expects go to hold a PlayableDirector; the binding is read from it.
+        var director = go.GetComponent<PlayableDirector>();
+        var trackTarget = director.GetGenericBinding(this) as Animator;
+
+        foreach (var clip in GetClips())
+        {
+            AnimationTriggerClip montageClip = clip.asset as AnimationTriggerClip;
+            // With no bound Animator, clips keep whatever animator they had last.
+            if (montageClip && trackTarget)
+            {
+                montageClip.animator = trackTarget;
+            }
+        }
+
+        return ScriptPlayable<DefaultMixerBehaviour>.Create(graph, inputCount);
+    }
+}

@@ -1,0 +1,52 @@
+using UnityEngine;
+using UnityEngine.Playables;
+using UnityEngine.Timeline;
+
+
+namespace War.Battle
+{
+    public class BattleAssistant : MonoBehaviour
+    {
+        private BattlePlayer player;
+
+        public static BattleTracksBinding trackbinding = new BattleTracksBinding();
+
+        void Awake()
+        {
+            player = GetComponent<BattlePlayer>();
+        }
+
+        void OnEnable()
+        {
+            // Removing first keeps a single subscription when the object is enabled more than
+            // once.
+            player.OnBattleEventAction -= OnBattleEventAction; // 保证只有一个
+            player.OnBattleEventAction += OnBattleEventAction;
+
+            player.OnRoundActionBind -= OnActionBind;
+            player.OnRoundActionBind += OnActionBind;
+        }
+
+        void OnBattleEventAction(string en, string p, Episode ep)
+        {
+            var action = ep as EpisodeAction;
+            var role = action.role;
+
+            // On "recyle" the role's timeline goes back to the start so it can be played again.
+            if (en == "recyle" && role != null && role.director != null)
+            {
+                role.director.time = 0;
+            }
+        }
+
+        void OnActionBind(PlayableDirector director, TimelineAsset timeline, EpisodeAction e)
+        {
+            // Binds every output of the round's timeline to the action's actors, as
+            // SkillEditHelper does.
+            foreach (var bind in timeline.outputs)
+            {
+                trackbinding.Bind(director, bind, e);
+            }
+        }
+    }
+}

@@ -1,0 +1,18 @@
+// The host's part of the example: one scene per argument, as Unity would load it.
+using System;
+using UnityEngine;
+
+static class Program
+{
+    static int Main(string[] args)
+    {
+        string scene = args.Length > 0 ? args[0] : "";
+        EngineLoop.Reset();
+        switch (scene) {
+        case "renderer": RendererScene.Run(); return 0;
+        default:
+            Console.WriteLine("usage: dotnet run --project example -- renderer");
+            return 2;
+        }
+    }
+}

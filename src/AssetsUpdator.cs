@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using MiniJSON;
 using UnityEngine;
 using System.IO;
@@ -266,9 +267,9 @@ public class AssetsUpdator : MonoBehaviour
         {
             var key = item.Key;
             var file = Path.Combine(basePersistentPath, key);
-            if (stream.list.ContainsKey(key) && stream.list[key] == remote.list[key])
+            if (stream.list.ContainsKey(key) && stream.list[key].SequenceEqual(remote.list[key]))
             {
-                if(persistent.list.ContainsKey(key) && stream.list[key] != persistent.list[key])
+                if(persistent.list.ContainsKey(key) && !stream.list[key].SequenceEqual(persistent.list[key]))
                 {
                     ab2Remove.Add(key);
                 }

@@ -10,9 +10,10 @@ static class Program
         EngineLoop.Reset();
         switch (scene) {
         case "renderer": RendererScene.Run(); return 0;
+        case "ui": UiScene.Run(); return 0;
         case "update": UpdateScene.Run(args.Length > 1 ? args[1] : System.IO.Path.Combine(Application.dataPath, "cdn")); return 0;
         default:
-            Console.WriteLine("usage: dotnet run --project example -- renderer|update [cdn folder]");
+            Console.WriteLine("usage: dotnet run --project example -- renderer|update [cdn folder]|ui");
             return 2;
         }
     }

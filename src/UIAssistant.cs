@@ -37,7 +37,7 @@ public class UIAssistant : MonoBehaviour
 	static UIAssistant()
 	{
 		bindings = new Dictionary<System.Type, BindingHandler>();
-		bindings.Add(typeof(AnimationSpeedTrack),		BindingToAnimator);
+		bindings.Add(typeof(AnimationSpeedTrack),		BindingToNode);
 		bindings.Add(typeof(AnimationTrack), 			BindingToAnimator);
 		bindings.Add(typeof(AnimationTriggerTrack),		BindingToAnimator);
 

@@ -11,9 +11,10 @@ static class Program
         switch (scene) {
         case "renderer": RendererScene.Run(); return 0;
         case "ui": UiScene.Run(); return 0;
+        case "skill": SkillScene.Run(); return 0;
         case "update": UpdateScene.Run(args.Length > 1 ? args[1] : System.IO.Path.Combine(Application.dataPath, "cdn")); return 0;
         default:
-            Console.WriteLine("usage: dotnet run --project example -- renderer|update [cdn folder]|ui");
+            Console.WriteLine("usage: dotnet run --project example -- renderer|update [cdn folder]|ui|skill");
             return 2;
         }
     }

@@ -39,6 +39,18 @@ public abstract class FieldScene : Scene
         return node;
     }
 
+    /// <summary>A field of nodes, the node at position i standing at height i.</summary>
+    protected static BattleActorManager Field(int count)
+    {
+        var field = new GameObject("field").AddComponent<BattleActorManager>();
+        for (int i = 0; i < count; i++) {
+            var node = Node("node" + i, i);
+            node.transform.SetParent(field.transform);
+            field.nodeList.Add(node);
+        }
+        return field;
+    }
+
     protected static T Clip<T>(TrackAsset track, double start, double duration) where T : PlayableAsset, new()
     {
         var clip = track.CreateClip<T>();

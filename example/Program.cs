@@ -12,9 +12,10 @@ static class Program
         case "renderer": RendererScene.Run(); return 0;
         case "ui": UiScene.Run(); return 0;
         case "skill": SkillScene.Run(); return 0;
+        case "battle": BattleScene.Run(); return 0;
         case "update": UpdateScene.Run(args.Length > 1 ? args[1] : System.IO.Path.Combine(Application.dataPath, "cdn")); return 0;
         default:
-            Console.WriteLine("usage: dotnet run --project example -- renderer|update [cdn folder]|ui|skill");
+            Console.WriteLine("usage: dotnet run --project example -- renderer|update [cdn folder]|ui|skill|battle");
             return 2;
         }
     }

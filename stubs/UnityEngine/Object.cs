@@ -198,5 +198,15 @@ namespace UnityEngine
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine) { return EngineLoop.Start(this, routine); }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
         public void StopAllCoroutines() { EngineLoop.StopAll(this); }
+
+        /// <summary>As Unity's serializer copies a script: a new instance, with its public fields that are not [NonSerialized].</summary>
+        internal override Component CloneShallow()
+        {
+            var copy = (Component)Activator.CreateInstance(GetType(), true);
+            for (var type = GetType(); type != typeof(Component); type = type.BaseType)
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                    if (!field.IsNotSerialized && !field.IsInitOnly) field.SetValue(copy, field.GetValue(this));
+            return copy;
+        }
     }
 }

@@ -17,12 +17,11 @@ namespace War.Battle
     public class Card : MonoBehaviour
     {
         public Animator animator;
-        private HashSet<CardResetting> resetting = new HashSet<CardResetting>();
+        private readonly HashSet<CardResetting> resetting = new HashSet<CardResetting>();
 
         public void Initialize()
         {
             animator = GetComponentInChildren<Animator>();
-            resetting = new HashSet<CardResetting>();
         }
 
         public void MarkResetting(CardResetting what)

@@ -55,17 +55,24 @@ static class BattleScene
     {
         var field = new GameObject("Field").AddComponent<BattleActorManager>();
         for (int i = 0; i < 12; i++) {
-            var node = new GameObject("Node" + i).AddComponent<BattleActorNode>();
+            var node = Node("Node" + i);
             node.transform.SetParent(field.transform);
             node.transform.localPosition = new Vector3(i % 3, i / 6 == 0 ? 2 - i / 3 : -1 - (i - 6) / 3, 0);
-            node.gameObject.AddComponent<AudioSource>();
-            node.Mask = new GameObject("Mask" + i);
-            node.Mask.transform.SetParent(node.transform);
-            node.Hud = new GameObject("Hud" + i).AddComponent<Hud>();
-            node.Hud.transform.SetParent(node.transform);
             field.nodeList.Add(node);
         }
         return field;
+    }
+
+    /// <summary>A node with an AudioSource, a Mask and a Hud.</summary>
+    public static BattleActorNode Node(string name)
+    {
+        var node = new GameObject(name).AddComponent<BattleActorNode>();
+        node.gameObject.AddComponent<AudioSource>();
+        node.Mask = new GameObject(name + " mask");
+        node.Mask.transform.SetParent(node.transform);
+        node.Hud = new GameObject(name + " hud").AddComponent<Hud>();
+        node.Hud.transform.SetParent(node.transform);
+        return node;
     }
 
     public static GameObject Actor(string name)

@@ -10,14 +10,10 @@ static class UiScene
 {
     public static void Run()
     {
-        var node = new GameObject("Unit").AddComponent<BattleActorNode>();
-        node.Mask = new GameObject("Mask");
-        node.Mask.transform.SetParent(node.transform);
-        node.Hud = new GameObject("Hud").AddComponent<Hud>();
-        node.Hud.transform.SetParent(node.transform);
-        var actor = new GameObject("Actor");
-        var animator = actor.AddComponent<Animator>();
-        var sprite = actor.AddComponent<SpriteRenderer>();
+        var node = BattleScene.Node("Unit");
+        var actor = BattleScene.Actor("Actor");
+        var animator = actor.GetComponent<Animator>();
+        var sprite = actor.GetComponent<SpriteRenderer>();
         actor.AddComponent<Card>().Initialize();
         node.AttachActor(actor);
 

@@ -17,8 +17,8 @@ public class AnimationTriggerTrack : TrackAsset
         foreach (var clip in GetClips())
         {
             AnimationTriggerClip montageClip = clip.asset as AnimationTriggerClip;
-            // With no bound Animator, clips keep whatever animator they had last.
-            if (montageClip && trackTarget)
+            // With no bound Animator, clips get none, so no trigger fires on another director's actor.
+            if (montageClip)
             {
                 montageClip.animator = trackTarget;
             }

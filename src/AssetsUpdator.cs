@@ -72,6 +72,7 @@ public class AssetsUpdator : MonoBehaviour
     int totalZip = 0;
     int unpackedZip = 0;
     int downloadTryTimes = 0;
+    volatile string unpackError = null;
 
     public static bool IsReady
     {
@@ -119,7 +120,7 @@ public class AssetsUpdator : MonoBehaviour
         string basePersistentUrl = BaseLoader.GetBasePersistentUrl();
         string basePersistentPath = basePersistentUrl.Replace("file://", string.Empty);
 
-        m_ThreadUnpack = new Thread(StartUnpackToPersistent);
+        m_ThreadUnpack = new Thread(param => { try { StartUnpackToPersistent(param); } catch (Exception e) { unpackError = e.Message; } });
         m_ThreadUnpack.Start(basePersistentPath);
 
         Dictionary<string, object> assetsUpdateInfo = null;
@@ -463,7 +464,12 @@ public class AssetsUpdator : MonoBehaviour
             OnProgress(0, 0);
         }
         CurrStatus = Status.WaitingForExtraction;
-        yield return new WaitUntil(() =>  { return unpackedZip >= totalZip; });
+        yield return new WaitUntil(() =>  { return unpackedZip >= totalZip || unpackError != null; });
+        if (unpackError != null)
+        {
+            RaiseError(ErrCode.EDownloadPatch, unpackError);
+            yield break;
+        }
 
         unzipFiles.Sort();
         int index = 0;
@@ -516,6 +522,10 @@ public class AssetsUpdator : MonoBehaviour
                 yield return new WaitForSeconds(1.6f);
                 Debug.Log(downloader.error);
                 yield return DownloadApk(url, downloadProgress);
+            }
+            else
+            {
+                RaiseError(ErrCode.EReinstall, downloader.error);
             }
         }
 

@@ -40,7 +40,7 @@ internal class TransformAnimationBehaviour : PlayableBehaviour
 			}
 
 			// Created only when a node is set. ProcessFrame also requires the node before it
-			// touches the dummy.
+			// touches the dummy, and makes it again when a pause destroyed it.
 			if (dummy == null) {
 				dummy = new GameObject("TransformAnimationDummy");
 			}
@@ -50,6 +50,9 @@ internal class TransformAnimationBehaviour : PlayableBehaviour
 	public override void ProcessFrame(Playable playable, FrameData info, object playerData)
 	{
 		if (node && node.card) {
+			if (dummy == null) {
+				dummy = new GameObject("TransformAnimationDummy");
+			}
 			clip.SampleAnimation(dummy, (float)playable.GetTime());
 
 			// Position is added, rotation is applied after the snapshot's rotation, and scale is

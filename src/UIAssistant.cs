@@ -56,6 +56,8 @@ public class UIAssistant : MonoBehaviour
 
 	public void Play(TimelineAsset timeline)
 	{
+		// A run still playing is stopped first, so that its coroutine does not raise "PlayEnd" too.
+		Stop();
 		director.playableAsset = timeline;
 		// Bindings are set before PlayWork calls director.Play(), because tracks such as
 		// SpriteColorTrack read their binding while the graph is built.

@@ -131,7 +131,9 @@ public class TrackTests : FieldScene
         var animation = new AnimationClip();
         animation.SetCurve("", typeof(Transform), "localPosition.x", AnimationCurve.EaseInOut(0, 0, 1, 2));
         animation.SetCurve("", typeof(Transform), "localScale.x", AnimationCurve.EaseInOut(0, 1, 1, 3));
-        Clip<TransformAnimationClip>(Track<TransformAnimationTrack>(), 0, 1).template.clip = animation;
+        var track = Track<TransformAnimationTrack>();
+        Clip<TransformAnimationClip>(track, 0, 1).template.clip = animation;
+        Clip<TransformAnimationClip>(track, 1.5, 0.5).template.clip = animation;
         unit.transform.localPosition = new Vector3(5, 1, 0);
         unit.Hud.transform.localPosition = new Vector3(0, 2, 0);
         var director = Play();
@@ -140,6 +142,11 @@ public class TrackTests : FieldScene
         Assert.Equal(new Vector3(-1, 0, 0), unit.Mask.transform.localPosition);
         Assert.Equal(new Vector3(1, 2, 0), unit.Hud.transform.localPosition);
         Assert.Equal(new Vector3(2, 1, 1), unit.Hud.transform.localScale);
+        RunTo(director, 1.25);
+        Assert.Equal(new Vector3(5, 1, 0), unit.transform.localPosition);
+        director.time = 0.5 - EngineLoop.DeltaTime;
+        EngineLoop.RunFrames(1);
+        Assert.Equal(new Vector3(6, 1, 0), unit.transform.localPosition);
         EngineLoop.RunUntil(() => !assistant.IsPlaying());
         Assert.Equal(new Vector3(5, 1, 0), unit.transform.localPosition);
         Assert.Equal(Vector3.zero, unit.Mask.transform.localPosition);

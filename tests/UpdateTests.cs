@@ -169,9 +169,18 @@ public class UpdateTests : Scene
         Assert.True(File.Exists(Persistent("data/b.txt")));
 
         Directory.Delete(Application.persistentDataPath, true);
+        Write("cdn/Android/2/p.zip", "not a zip");
+        Run();
+        Assert.Equal(ErrCode.EDownloadPatch, events.Last());
+
+        Directory.Delete(Application.persistentDataPath, true);
         File.Delete(Path.Combine(root, "cdn/Android/patch_2.json"));
         Run();
         Assert.Equal(ErrCode.ERequestPatchList, events.Last());
+
+        Server(new { version = 2, files_url = "", downdload_url = Url("Android/game_1.2.0.apk") });
+        Run();
+        Assert.Equal(ErrCode.EReinstall, events.Last());
 
         Write("streaming/update.json", new { version = 1, update_url = "http://127.0.0.1:" + CdnServer.FreePort() + "/update.json" });
         Run();

@@ -309,8 +309,7 @@ public class AssetsUpdator : MonoBehaviour
 
         totalZip = 0;
         unpackedZip = 0;
-        string currentPatchUrl;
-        currentPatchUrl = fileUrl;
+        string currentPatchUrl = fileUrl;
         if (!string.IsNullOrEmpty(fileUrl))
         {
             using (WWW patchInfoWWW = WWWFromServer(currentPatchUrl))
@@ -372,9 +371,8 @@ public class AssetsUpdator : MonoBehaviour
 
         for (Int64 i = minVersion + 1; i <= maxVersion; i++)
         {
-            hashCheck hashCheck = null;
-            string currentPatchUrl;
-            currentPatchUrl = GetUrlByPlatform(patchUrl,i);
+            hashCheck patchHash = null;
+            string currentPatchUrl = GetUrlByPlatform(patchUrl,i);
             List<object> patchList = null;
             using (WWW patchInfoWWW = WWWFromServer(currentPatchUrl))
             {
@@ -398,8 +396,8 @@ public class AssetsUpdator : MonoBehaviour
                 }
                 var patchInfo = (Dictionary<string, object>)Json.Deserialize(patchStr);
                 patchList = (List<object>)patchInfo["patch_list"];
-                hashCheck = hashCheck.Parse(patchInfoWWW.text);
-                print(AssetsSync.ToJson(hashCheck));
+                patchHash = hashCheck.Parse(patchInfoWWW.text);
+                print(AssetsSync.ToJson(patchHash));
             }
             foreach (string url in patchList)
             {
@@ -409,8 +407,7 @@ public class AssetsUpdator : MonoBehaviour
                 int retryTimes = DOWNLOAD_RETRY_TIMES;
 
                 WWW patchZip = null;
-                string realUrl;
-                realUrl = GetUrlByPlatform(url, i);
+                string realUrl = GetUrlByPlatform(url, i);
                 do
                 {
                     if (patchZip != null)
@@ -446,9 +443,8 @@ public class AssetsUpdator : MonoBehaviour
 
                 Debug.LogFormat("Download url[{0}] success!", patchZip.url);
                 totalZip++;
-                var hashC = hashCheck;
                 UnpackResToPersistentDataPath(patchZip.bytes, () => {
-                    foreach (var key in hashC.list)
+                    foreach (var key in patchHash.list)
                     {
                         unzipFiles.Add(key.Key);
                         hashPersistent.Update(key.Key, key.Value);
@@ -504,8 +500,7 @@ public class AssetsUpdator : MonoBehaviour
 
     protected IEnumerator DownloadApk (string url,UpdateProgress downloadProgress)
     {
-        WWW downloader = null;
-        downloader = new WWW(url);
+        WWW downloader = new WWW(url);
         while (!downloader.isDone && downloader.error == null)
         {
             yield return new WaitForSeconds(0.1f);
@@ -570,8 +565,7 @@ public class AssetsUpdator : MonoBehaviour
         try
         {
             var text = File.ReadAllText(filepath);
-            Dictionary<string, object> config = (Dictionary<string, object>)Json.Deserialize(text);
-            return config;
+            return (Dictionary<string, object>)Json.Deserialize(text);
         }
         catch (Exception e)
         {
@@ -588,8 +582,7 @@ public class AssetsUpdator : MonoBehaviour
         
         try
         {
-            var text = File.ReadAllText(path);
-            return text;
+            return File.ReadAllText(path);
         }
         catch (Exception e)
         {
@@ -754,9 +747,9 @@ public class AssetsUpdator : MonoBehaviour
                     ipPortList.Add(item);
                 }
                 ServerInfo.Instance.AddTcpIpPort(ipPortList,id, (string)info["server_name"], (bool)info["is_new"],Convert.ToInt32(info["region_id"]));
-                tcpIpPort = (List<object>)info["udp_ip_port"];
+                var udpIpPort = (List<object>)info["udp_ip_port"];
                 ipPortList = new List<string>();
-                foreach (string item in tcpIpPort)
+                foreach (string item in udpIpPort)
                 {
                     ipPortList.Add(item);
                 }

@@ -15,9 +15,6 @@ public class AnimationSpeedClip : PlayableAsset, ITimelineClipAsset
     
     public override Playable CreatePlayable(PlayableGraph graph, GameObject owner)
     {
-        var playable = ScriptPlayable<AnimationSpeedBehaviour>.Create(graph, template);
-        
-
-        return playable;
+        return ScriptPlayable<AnimationSpeedBehaviour>.Create(graph, template);
     }
 }

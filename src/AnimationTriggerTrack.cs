@@ -16,11 +16,11 @@ public class AnimationTriggerTrack : TrackAsset
 
         foreach (var clip in GetClips())
         {
-            AnimationTriggerClip montageClip = clip.asset as AnimationTriggerClip;
+            AnimationTriggerClip triggerClip = clip.asset as AnimationTriggerClip;
             // With no bound Animator, clips get none, so no trigger fires on another director's actor.
-            if (montageClip)
+            if (triggerClip)
             {
-                montageClip.animator = trackTarget;
+                triggerClip.animator = trackTarget;
             }
         }
 

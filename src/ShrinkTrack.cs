@@ -123,8 +123,7 @@ public class ShrinkClip : PlayableAsset, ITimelineClipAsset
 
 	public override Playable CreatePlayable(PlayableGraph graph, GameObject owner)
 	{
-		var playable = ScriptPlayable<ShrinkBehaviour>.Create(graph, template);
-		return playable;
+		return ScriptPlayable<ShrinkBehaviour>.Create(graph, template);
 	}
 }
 

@@ -20,13 +20,13 @@ public class SpriteColorBehaviour : PlayableBehaviour
 	public Color destColor = new Color(1.0f, 1.0f, 1.0f, 0.0f);
 	public AnimationCurve curve = AnimationCurve.EaseInOut(0.0f, 0.0f, 1.0f, 1.0f);
 	[NonSerialized]
-	public LayerMask mask = (LayerMask)(-1);
+	public LayerMask mask = -1;
 
 	public override void ProcessFrame(Playable playable, FrameData info, object playerData)
 	{
 		if (node && node.card) {
-			float speed = (float)playable.GetTime() / (float)playable.GetDuration();
-			Color color = Color.Lerp(sourceColor, destColor, curve.Evaluate(speed));
+			float progress = (float)playable.GetTime() / (float)playable.GetDuration();
+			Color color = Color.Lerp(sourceColor, destColor, curve.Evaluate(progress));
 
 			node.card.SetSpriteColor(color, mask);
 		}
@@ -76,7 +76,7 @@ public class SpriteColorClip : PlayableAsset, ITimelineClipAsset
 	public BattleActorNode node;
 	public SpriteColorBehaviour template = new SpriteColorBehaviour();
 	[NonSerialized]
-	public LayerMask mask = (LayerMask)(-1);
+	public LayerMask mask = -1;
 
 	public ClipCaps clipCaps {
 		get { return ClipCaps.Blending; }
@@ -99,7 +99,7 @@ public class SpriteColorClip : PlayableAsset, ITimelineClipAsset
 public class SpriteColorTrack : TrackAsset
 {
     public TrackBindingStamp bindingStamp;
-	public LayerMask mask = (LayerMask)(-1);
+	public LayerMask mask = -1;
 
 	public override Playable CreateTrackMixer(PlayableGraph graph, GameObject go, int inputCount)
 	{

@@ -7,13 +7,13 @@ public class AnimationTriggerBehaviour : PlayableBehaviour
     public string trigger;
     public bool setOrReset = true;
 
-    private bool excuted = false;
+    private bool executed = false;
     public Animator animator;
 
     public override void OnGraphStop(Playable playable)
     {
         // If the clip never started, the trigger still fires when the graph stops.
-        if (!excuted)
+        if (!executed)
         {
             ExeEvent();
         }
@@ -21,11 +21,11 @@ public class AnimationTriggerBehaviour : PlayableBehaviour
 
     public override void OnBehaviourPlay(Playable playable, FrameData info)
     {
-        if (!excuted)
+        if (!executed)
         {
             ExeEvent();
             // Marked done so a clip played again in the same run does not fire twice.
-            excuted = true;
+            executed = true;
         }
     }
 

@@ -61,12 +61,12 @@ public class SkillEditHelper:MonoBehaviour
         // Runs after the nodes are picked but before actors are attached to them.
         top.InitializeAfterLoad();
 
-        var go1 = GameObject.Instantiate(attacker) as GameObject;
-        var go2 = GameObject.Instantiate(defender) as GameObject;
+        var go1 = GameObject.Instantiate(attacker);
+        var go2 = GameObject.Instantiate(defender);
 
         // Card is set up before attaching, so a node sees a ready Card when it takes the actor.
-        IniatializeCard(go1);
-        IniatializeCard(go2);
+        InitializeCard(go1);
+        InitializeCard(go2);
 
         attackNode.AttachActor(go1);
         attackNode.AutoAssignRenderOrder(); 
@@ -164,7 +164,7 @@ public class SkillEditHelper:MonoBehaviour
         return action;
     }
 
-    void IniatializeCard(GameObject actor)
+    void InitializeCard(GameObject actor)
     {
         var card = actor.GetComponent<Card>();
         // A Card already on the prefab is kept as is and not initialized again.

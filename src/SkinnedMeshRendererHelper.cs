@@ -52,14 +52,13 @@ public class SkinnedMeshRendererHelper : MonoBehaviour
 
 	public void ChangeRenderer()
 	{
-	    Renderer r=select;
-		if (r==null)
+		if (select==null)
 		{
 			return;
 		}
 		Edit=new OrderConfig();
-		Edit.mr=r;
-        Edit.order=r.sortingOrder;
+		Edit.mr=select;
+        Edit.order=select.sortingOrder;
 	}
 
 

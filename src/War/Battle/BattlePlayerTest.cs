@@ -28,7 +28,7 @@ namespace War.Battle
                 // Paths use heroId, not modelId; for key 25 this is
                 // art/skill/33_meiguoxiaojie/33_meiguoxiaojie_attack.playable.
                 this.attack = string.Format("art/skill/{0}_{1}/{0}_{1}_attack.playable", heroId, name);
-                this.skill = string.Format("art/skill/{0}_{1}/{0}_{1}_skill.playable", heroId, name); ;
+                this.skill = string.Format("art/skill/{0}_{1}/{0}_{1}_skill.playable", heroId, name);
             }
         }
 
@@ -60,7 +60,7 @@ namespace War.Battle
             // Uses the same static binding as BattleAssistant, so both bind tracks the same way.
             binding = BattleAssistant.trackbinding;
             player.OnLoadingBegin += OnLoadingBegin;
-            player.OnLoadingCompleted += OnLoadingCompolete;
+            player.OnLoadingCompleted += OnLoadingComplete;
             player.OnLoadingProgressChanged += OnLoadingProgressChanged;
 
             player.OnBattleEvent += OnBattleEvent;
@@ -83,7 +83,7 @@ namespace War.Battle
         /// Playback starts only after loading is done, since Load runs asynchronously from
         /// RandomTest.
         /// </summary>
-        void OnLoadingCompolete()
+        void OnLoadingComplete()
         {
             player.Play();
         }
@@ -98,8 +98,6 @@ namespace War.Battle
             // Actors and skills must be registered between BattleBegin and BattleEnd, and Load
             // comes after BattleEnd.
             player.BattleBegin(1);
-            var local = data[16];
-            string localPath = local.res;
 
             // Actors 1, 2 and 6 share one prefab; 7 is the common target for every skill below.
             player.RegisterActor(1, 0, data[25].res, 100, 50, 100, 100, 100, "youan", false, 1);

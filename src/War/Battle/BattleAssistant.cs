@@ -27,13 +27,13 @@ namespace War.Battle
             player.OnRoundActionBind += OnActionBind;
         }
 
-        void OnBattleEventAction(string en, string p, Episode ep)
+        void OnBattleEventAction(string eventName, string res, Episode episode)
         {
-            var action = ep as EpisodeAction;
+            var action = episode as EpisodeAction;
             var role = action.role;
 
             // On "recyle" the role's timeline goes back to the start so it can be played again.
-            if (en == "recyle" && role != null && role.director != null)
+            if (eventName == "recyle" && role != null && role.director != null)
             {
                 role.director.time = 0;
             }

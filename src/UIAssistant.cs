@@ -136,11 +136,6 @@ public class UIAssistant : MonoBehaviour
 		assistant.director.SetGenericBinding(binding.sourceObject, assistant.audioSource);
 	}
 
-	private static void BindingAnimationSpeedTrack(PlayableBinding binding, UIAssistant assistant)
-	{
-		assistant.director.SetGenericBinding(binding.sourceObject, assistant.node.card.animator);
-	}
-
 	private static void BindingFlashTrack(PlayableBinding binding, UIAssistant assistant)
 	{
 		FlashTrack track = (FlashTrack)binding.sourceObject;
